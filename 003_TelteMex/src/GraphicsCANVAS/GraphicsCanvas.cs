@@ -256,7 +256,7 @@ namespace GraphicsCANVAS
 
         public static void ClearCache()
         {
-            VelreVio.ClearDirectory(snapCachePath);
+            VelreVio.VelreVio.ClearDirectory(snapCachePath);
         }
 
         public GraphicsCanvas()
@@ -1301,7 +1301,7 @@ namespace GraphicsCANVAS
             if (frame == null)
                 return false;
 
-            return VelreVio.SaveImage(frame, fpath);
+            return VelreVio.VelreVio.SaveImage(frame, fpath);
         }
 
         public void Undo()
@@ -1345,13 +1345,13 @@ namespace GraphicsCANVAS
                 string path = snapCachePath + "\\" + Page.Id + ".png";
                 string tPath = snapCachePath + "\\" + Page.Id + "_thumbnail.jpg";
 
-                VelreVio.SaveImage(bf, path);
+                VelreVio.VelreVio.SaveImage(bf, path);
 
                 ScaleTransform st = new ScaleTransform(0.2, 0.2);
                 TransformedBitmap scale = new TransformedBitmap(bf, st);
-                if (VelreVio.SaveImage(BitmapFrame.Create(scale), tPath))
+                if (VelreVio.VelreVio.SaveImage(BitmapFrame.Create(scale), tPath))
                 {
-                    Page.Thumbnail = VelreVio.LoadImage(tPath, 0, 0);
+                    Page.Thumbnail = VelreVio.VelreVio.LoadImage(tPath, 0, 0);
                 }
                 return Page.Thumbnail;
             }
@@ -1547,7 +1547,7 @@ namespace GraphicsCANVAS
                     playtimer.Stop();
                     playtimer = null;
                 }
-                InkPlayableCollection ipc = new InkPlayableCollection(this, o, VelreVio.GetTime());
+                InkPlayableCollection ipc = new InkPlayableCollection(this, o, VelreVio.VelreVio.GetTime());
                 playtimer = new DispatcherTimer();
                 playtimer.Interval = TimeSpan.FromMilliseconds(30);
                 playtimer.Tick += Playtimer_Tick;
@@ -1568,7 +1568,7 @@ namespace GraphicsCANVAS
         private void Playtimer_Tick(object sender, EventArgs e)
         {
             InkPlayableCollection ipc = (sender as DispatcherTimer).Tag as InkPlayableCollection;
-            if (ipc.Play(VelreVio.GetTime() - ipc.StartClock, 30)) {
+            if (ipc.Play(VelreVio.VelreVio.GetTime() - ipc.StartClock, 30)) {
                 (sender as DispatcherTimer).Stop();
                 playtimer = null;
                 OnPlayFinished();

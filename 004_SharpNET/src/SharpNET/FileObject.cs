@@ -373,4 +373,18 @@ namespace SharpNET
             ValvoroNET_FileStream_Close(ctx, session);
         }
     }
+    #region DELEGATE DEFINE
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+    public delegate void ValvoroNET_CallbackDelegate(IntPtr ctx, string from, string cmd, string json, IntPtr data, int len, IntPtr userdata);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+    public delegate void FileShareNotify_CallbackDelegate(IntPtr ctx, string linkPath, IntPtr userdata);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate int FileProgressNotify_CallbackDelegate(long cur, long total, IntPtr userdata);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+    public delegate void VALVORO_SIMPLE_NET_CALLBACK(IntPtr ctx, int fd, string cmd, string json, IntPtr userdata);
+
+    #endregion
 }
