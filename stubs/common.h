@@ -10,7 +10,7 @@
 typedef uint16_t wchar16;
 
 /* UTF-16 text -> new UTF-8 text (free it); NULL gives NULL. */
-static char *u8(const wchar16 *w)
+static inline char *u8(const wchar16 *w)
 {
     if (!w) return NULL;
     size_t n = 0, o = 0;
@@ -29,7 +29,7 @@ static char *u8(const wchar16 *w)
 }
 
 /* UTF-8 text -> UTF-16 into dst of cap units, always terminated; returns the units written. */
-static int w16(wchar16 *dst, const char *s, int cap)
+static inline int w16(wchar16 *dst, const char *s, int cap)
 {
     int o = 0;
     const unsigned char *p = (const unsigned char *)s;
@@ -46,7 +46,7 @@ static int w16(wchar16 *dst, const char *s, int cap)
 }
 
 /* Where the value of "key" starts in json, or NULL. */
-static const char *json_at(const char *json, const char *key)
+static inline const char *json_at(const char *json, const char *key)
 {
     char pat[128];
     snprintf(pat, sizeof pat, "\"%s\"", key);
@@ -61,7 +61,7 @@ static const char *json_at(const char *json, const char *key)
     return NULL;
 }
 
-static double json_num(const char *json, const char *key, double def)
+static inline double json_num(const char *json, const char *key, double def)
 {
     const char *v = json_at(json, key);
     if (!v) return def;
@@ -72,7 +72,7 @@ static double json_num(const char *json, const char *key, double def)
 }
 
 /* The string value of "key" (escapes undone) into buf; 1, or 0 (buf empty) when it has none. */
-static int json_str(const char *json, const char *key, char *buf, size_t size)
+static inline int json_str(const char *json, const char *key, char *buf, size_t size)
 {
     const char *v = json_at(json, key);
     size_t o = 0;
