@@ -33,13 +33,14 @@ static inline int w16(wchar16 *dst, const char *s, int cap)
 {
     int o = 0;
     const unsigned char *p = (const unsigned char *)s;
-    while (*p && o < cap - 2) {
+    while (*p && o < cap - 1) {
         uint32_t c = *p++;
         if (c >= 0xF0) { c = (c & 7) << 18 | (p[0] & 63) << 12 | (p[1] & 63) << 6 | (p[2] & 63); p += 3; }
         else if (c >= 0xE0) { c = (c & 15) << 12 | (p[0] & 63) << 6 | (p[1] & 63); p += 2; }
         else if (c >= 0xC0) { c = (c & 31) << 6 | (p[0] & 63); p += 1; }
-        if (c >= 0x10000) { c -= 0x10000; dst[o++] = 0xD800 + (c >> 10); dst[o++] = 0xDC00 + (c & 0x3FF); }
-        else dst[o++] = c;
+        if (c < 0x10000) dst[o++] = c;
+        else if (o < cap - 2) { c -= 0x10000; dst[o++] = 0xD800 + (c >> 10); dst[o++] = 0xDC00 + (c & 0x3FF); }
+        else break;
     }
     if (cap > 0) dst[o] = 0;
     return o;
