@@ -2,11 +2,13 @@
    (libcrypto), URL coding, HTTP download and multipart post (libcurl), processes (fork/exec,
    /proc), and the X screen's modes and window raising (Xlib, RandR). It does not show GDI+ or
    Windows windows: InitializeGDIPlus only sets up libcurl, and bShow of RunApplication is ignored. */
+#define _GNU_SOURCE
 #include "common.h"
 #include "md5.h"
 #include <ctype.h>
 #include <curl/curl.h>
 #include <dirent.h>
+#include <fcntl.h>
 #include <strings.h>
 #include <sys/stat.h>
 #include <sys/wait.h>
@@ -219,15 +221,21 @@ static pid_t start(const wchar16 *file, const wchar16 *arg, const wchar16 *dir)
 {
     char *f = u8(file), *a = u8(arg), *d = u8(dir);
     wordexp_t we;
-    int split = wordexp(a ? a : "", &we, WRDE_NOCMD) == 0;
-    pid_t pid = split ? fork() : -1;
+    int split = wordexp(a ? a : "", &we, WRDE_NOCMD) == 0, ready[2], failed = 0;
+    pid_t pid = split && pipe2(ready, O_CLOEXEC) == 0 ? fork() : -1;
     if (pid == 0) {
         char **argv = calloc(we.we_wordc + 2, sizeof(char *));
         argv[0] = f;
         for (size_t i = 0; i < we.we_wordc; i++) argv[i + 1] = we.we_wordv[i];
-        if (d && *d && chdir(d) != 0) _exit(127);
-        execvp(f, argv);
+        if (!(d && *d && chdir(d) != 0)) execvp(f, argv);
+        if (write(ready[1], "x", 1) != 1) {}
         _exit(127);
+    }
+    if (pid > 0) {
+        /* the pipe closes when the program has started; a byte in it means it could not */
+        close(ready[1]);
+        if (read(ready[0], &failed, 1) > 0) { waitpid(pid, NULL, 0); pid = 0; }
+        close(ready[0]);
     }
     if (split) wordfree(&we);
     free(f); free(a); free(d);

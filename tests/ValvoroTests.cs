@@ -301,6 +301,7 @@ namespace Tests
             Assert.Equal(1, V.CloseHandle(h));
             Process.GetProcessById((int)h).Kill();
             Assert.Equal(IntPtr.Zero, V.GetProcessByName("no-such-process-here"));
+            Assert.Equal(IntPtr.Zero, V.RunProcess("no-such-program-here", ""));
             Assert.False(V.CheckProcess("no-such-process-here"));
 
             V.OpenFile("/bin/sh", false, "-c \"touch opened\"", dir);
