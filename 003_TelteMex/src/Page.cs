@@ -56,6 +56,7 @@ namespace GraphicsCANVAS
         public void Clear()
         {
             SceneStack.Clear();
+            SceneStack.Add(new GraphicsScene());
             CurrentIndex = 0;
         }
     }
