@@ -38,9 +38,7 @@ static void sleep_ms(int ms) { usleep(ms * 1000); }
 static wchar16 *keep_text(wchar16 **slot, const char *s)
 {
     free(*slot);
-    *slot = malloc((strlen(s) + 1) * sizeof(wchar16));
-    w16(*slot, s, strlen(s) + 1);
-    return *slot;
+    return *slot = w16dup(s);
 }
 
 void ML_Initialize(void) {}

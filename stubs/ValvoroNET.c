@@ -36,15 +36,6 @@ static void init_lock(void)
 static void enter(void) { pthread_once(&once, init_lock); pthread_mutex_lock(&lock); }
 static void leave(void) { pthread_mutex_unlock(&lock); }
 
-/* A new UTF-16 copy of a UTF-8 text (free it). */
-static wchar16 *W(const char *s)
-{
-    int n = strlen(s ? s : "") + 2;
-    wchar16 *w = malloc(n * sizeof(wchar16));
-    w16(w, s ? s : "", n);
-    return w;
-}
-
 /* The licence: refused, always. */
 int ValvoroNET_Initialize(const wchar16 *licType, const wchar16 *lic) { return 0; }
 void ValvoroNET_Uninitialize(void) {}
@@ -142,7 +133,7 @@ static int madeIds;
 
 static void call(ValvoroNET_CallbackDelegate cb, void *ctx, void *ud, const char *from, const char *cmd, const char *json, const void *data, int len)
 {
-    wchar16 *f = W(from), *c = W(cmd), *j = W(json);
+    wchar16 *f = w16dup(from), *c = w16dup(cmd), *j = w16dup(json);
     if (cb) cb(ctx, f, c, j, data, len, ud);
     free(f); free(c); free(j);
 }
@@ -161,7 +152,7 @@ static char *norm_link(const wchar16 *linkPath)
 
 static void notify_all(Server *s, const char *link)
 {
-    wchar16 *w = W(link);
+    wchar16 *w = w16dup(link);
     if (s->notify) s->notify(s, w, s->notifyUd);
     for (Device *d = s->devices; d; d = d->next)
         if (d->notify) d->notify(d, w, d->notifyUd);
@@ -480,7 +471,7 @@ static int get_directory(Server *s, const wchar16 *linkPath, wchar16 *desc, int 
     enter();
     if (s && list_dir(s, link, &json, &len)) {
         int cap = *ptrSize;
-        wchar16 *w = W(json);
+        wchar16 *w = w16dup(json);
         int n = 0;
         while (w[n]) n++;
         *ptrSize = n;
@@ -836,7 +827,7 @@ typedef struct {
 
 static void simple_call(Simple *s, int fd, const char *cmd, const char *json)
 {
-    wchar16 *c = W(cmd), *j = W(json);
+    wchar16 *c = w16dup(cmd), *j = w16dup(json);
     s->cb(s, fd, c, j, s->ud);
     free(c); free(j);
 }

@@ -46,6 +46,15 @@ static inline int w16(wchar16 *dst, const char *s, int cap)
     return o;
 }
 
+/* A new UTF-16 copy of a UTF-8 text (free it); NULL gives an empty text. */
+static inline wchar16 *w16dup(const char *s)
+{
+    int n = strlen(s ? s : "") + 2;
+    wchar16 *w = malloc(n * sizeof(wchar16));
+    w16(w, s ? s : "", n);
+    return w;
+}
+
 /* Where the value of "key" starts in json, or NULL. */
 static inline const char *json_at(const char *json, const char *key)
 {
