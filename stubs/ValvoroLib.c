@@ -255,7 +255,7 @@ void RunApplication(const wchar16 *file, const wchar16 *arg, const wchar16 *dir,
 
 void *GetProcessByName(const wchar16 *filePath)
 {
-    char *name = u8(filePath), comm[256];
+    char *name = u8(filePath), cmd[4096];
     size_t n = strlen(name);
     if (n > 4 && !strcasecmp(name + n - 4, ".exe")) name[n - 4] = 0;
     DIR *proc = opendir("/proc");
@@ -263,13 +263,14 @@ void *GetProcessByName(const wchar16 *filePath)
     long found = 0;
     while (proc && !found && (e = readdir(proc))) {
         char path[300];
-        snprintf(path, sizeof path, "/proc/%s/comm", e->d_name);
+        snprintf(path, sizeof path, "/proc/%s/cmdline", e->d_name);
         FILE *f = isdigit((unsigned char)e->d_name[0]) ? fopen(path, "r") : NULL;
         if (!f) continue;
-        if (fgets(comm, sizeof comm, f)) {
-            comm[strcspn(comm, "\n")] = 0;
-            if (!strcasecmp(comm, name)) found = atol(e->d_name);
-        }
+        /* the program's file is cmdline's first word, which is empty once the process has ended */
+        size_t len = fread(cmd, 1, sizeof cmd - 1, f);
+        cmd[len] = 0;
+        char *base = strrchr(cmd, '/');
+        if (len && !strcasecmp(base ? base + 1 : cmd, name)) found = atol(e->d_name);
         fclose(f);
     }
     if (proc) closedir(proc);

@@ -858,7 +858,7 @@ static void *simple_run(void *arg)
                 free(s->lines[i]);
                 s->fds[i] = s->fds[--s->nfds];
                 s->lines[i] = s->lines[s->nfds];
-                memmove(p + i + 2, p + i + 3, (s->nfds - i) * sizeof p[0]);
+                p[i + 2] = p[s->nfds + 2];
                 simple_call(s, fd, "disconnect", "");
                 i--;
                 continue;

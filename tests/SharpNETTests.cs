@@ -272,7 +272,7 @@ namespace Tests
         public void SimpleTcpServerLines()
         {
             var got = new System.Collections.Concurrent.BlockingCollection<(int fd, string cmd, string json)>();
-            VALVORO_SIMPLE_NET_CALLBACK onNet = (ctx, fd, cmd, json, ud) => got.Add((fd, cmd, json));
+            VALVORO_SIMPLE_NET_CALLBACK onNet = (ctx, fd, cmd, json, ud) => { got.Add((fd, cmd, json)); if (cmd == "hold") System.Threading.Thread.Sleep(400); };
             int port = ValvoroTests.TestHttpServer.FreePort();
             IntPtr srv = N.ValvoroNET_SimpleTcpServer_Create(port, onNet, IntPtr.Zero);
             Assert.NotEqual(IntPtr.Zero, srv);
@@ -293,6 +293,20 @@ namespace Tests
             }
             Assert.True(got.TryTake(out var bye, 3000));
             Assert.Equal("disconnect", bye.cmd);
+
+            // while the callback is busy, client 1 leaves and client 2 writes: both reach it in one poll round
+            var three = Enumerable.Range(0, 3).Select(i => new TcpClient("127.0.0.1", port)).ToArray();
+            int[] fds = three.Select(c => got.TryTake(out var e, 3000) ? e.fd : -1).ToArray();
+            three[2].GetStream().Write(Encoding.UTF8.GetBytes("hold {}\n"), 0, 8);
+            Assert.True(got.TryTake(out _, 3000));
+            three[0].Close();
+            three[1].GetStream().Write(Encoding.UTF8.GetBytes("erase {\"id\":7}\n"), 0, 15);
+            Assert.True(got.TryTake(out var left, 3000));
+            Assert.Equal((fds[0], "disconnect"), (left.fd, left.cmd));
+            bool erased = got.TryTake(out var erase, 3000);
+            foreach (var c in three) c.Close();
+            Assert.True(erased);
+            Assert.Equal((fds[1], "erase", "{\"id\":7}"), erase);
             N.ValvoroNET_SimpleTcpServer_Destroy(srv);
             GC.KeepAlive(onNet);
         }

@@ -303,6 +303,15 @@ namespace Tests
             Assert.Equal(IntPtr.Zero, V.GetProcessByName("no-such-process-here"));
             Assert.Equal(IntPtr.Zero, V.RunProcess("no-such-program-here", ""));
             Assert.False(V.CheckProcess("no-such-process-here"));
+            // a name longer than the kernel's 15-character comm, and a program that has ended
+            File.Copy("/bin/sleep", Path.Combine(dir, "ClassroomRecorder"));
+            File.Copy("/bin/true", Path.Combine(dir, "endedjob"));
+            h = V.RunProcess(Path.Combine(dir, "ClassroomRecorder"), "2");
+            Assert.Equal(h, V.GetProcessByName("ClassroomRecorder.exe"));
+            V.RunApplication(Path.Combine(dir, "endedjob"), "", dir, false, false);
+            Thread.Sleep(500);
+            Assert.Equal(IntPtr.Zero, V.GetProcessByName("endedjob"));
+            Process.GetProcessById((int)h).Kill();
 
             V.OpenFile("/bin/sh", false, "-c \"touch opened\"", dir);
             for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "opened")); i++) Thread.Sleep(50);
