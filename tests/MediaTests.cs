@@ -30,6 +30,19 @@ namespace Tests
             return done();
         }
 
+        /// <summary>Opens in a frame of its own, then collects: the callbacks handed to open are
+        /// held by nothing but the object opened.</summary>
+        static void OpenThenCollect(Func<bool> open)
+        {
+            Assert.True(open());
+            for (int i = 0; i < 5; i++)
+            {
+                Thread.Sleep(20);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+        }
+
         /// <summary>A WinForms window shown under Xvfb on a thread of its own.</summary>
         sealed class ShownForm : IDisposable
         {
@@ -55,8 +68,8 @@ namespace Tests
         {
             List<AudioRecorder> ars = AudioEncoder.EnumAudioRecorders();
             Assert.Equal(2, ars.Count);
-            Assert.Equal(("Mic", 0, Guid.Parse(MicId)), (ars[0].Name, (int)ars[0].DevType, ars[0].ID));
-            Assert.Equal(("Speakers", 1, true), (ars[1].Name, (int)ars[1].DevType, ars[1].Mic));
+            Assert.Equal(("Mic", AudioRecorderType.AudioInputDevice, Guid.Parse(MicId)), (ars[0].Name, ars[0].DevType, ars[0].ID));
+            Assert.Equal(("Speakers", AudioRecorderType.SystemSound, true), (ars[1].Name, ars[1].DevType, ars[1].Mic));
             Assert.Equal(MicId, ars[0].ToJson()["devId"].ToString());
             Assert.False(ars[1].ToJson().ContainsKey("devId"));
             Assert.Equal(1, ars[1].ToJson()["type"].ToObject<int>());
@@ -98,6 +111,8 @@ namespace Tests
 
             Assert.True(vs.Open(new JObject { ["type"] = "device", ["device"] = "Cam B", ["width"] = 64, ["height"] = 48 }, onFrame, IntPtr.Zero));
             Assert.True(WaitFor(() => got((64, 48))));
+            OpenThenCollect(() => vs.Open(new JObject { ["type"] = "device", ["device"] = "Cam A", ["width"] = 32 }, new VideoDisplayDelegate(onFrame), IntPtr.Zero));
+            Assert.True(WaitFor(() => got((32, 240))));
             vs.Close();
             Assert.False(vs.Open(new JObject { ["type"] = "device", ["device"] = "No Cam" }, onFrame, IntPtr.Zero));
             GC.KeepAlive(onFrame);
@@ -123,6 +138,11 @@ namespace Tests
             src.Close();
             lock (got) Assert.All(got, g => Assert.Equal((44100 / 50 * 4, 2, 44100), (g.bytes, g.channels, g.rate)));
             lock (got) Assert.True(got[0].peak > 1000);
+            int count = got.Count;
+            OpenThenCollect(() => src.Open(ars[0], new AudioOutputDelegate(onPcm), IntPtr.Zero));
+            src.Start();
+            Assert.True(WaitFor(() => { lock (got) return got.Count >= count + 3; }));
+            src.Close();
 
             ars[0].ID = Guid.NewGuid();
             Assert.False(new AudioSource().Open(ars[0], onPcm, IntPtr.Zero));
@@ -184,6 +204,11 @@ namespace Tests
             Assert.Equal(new[] { 1, 0, 0, 1, 1 }, pk.List.Select(p => KeyFrame(p.data)));
             Assert.Equal(new long[] { 0, 40, 80, 120, 160 }, pk.List.Select(p => p.ts));
             Assert.All(pk.List, p => Assert.Equal(0, p.type));
+
+            OpenThenCollect(() => enc.Open(new JObject { ["width"] = 8, ["height"] = 4 }, new MediaEncodeOutputDelegate(pk.Output), IntPtr.Zero));
+            PushFrames(enc, 2, 8, 4);
+            enc.Close();
+            Assert.Equal(7, pk.Count);
         }
 
         [Fact]
@@ -200,10 +225,15 @@ namespace Tests
             enc.IsPaused = false;
             enc.PushFrame(pcm, 800);
             enc.Close();
-            Marshal.FreeHGlobal(pcm);
             Assert.Equal(new long[] { 0, 50, 75 }, pk.List.Select(p => p.ts));
             Assert.Equal(new[] { 1600, 800, 800 }, pk.List.Select(p => p.data.Length));
             Assert.All(pk.List, p => Assert.Equal((1, 0), (p.type, p.flags)));
+
+            OpenThenCollect(() => enc.Open(new JObject { ["channels"] = 2, ["sampleRate"] = 8000 }, new MediaEncodeOutputDelegate(pk.Output), IntPtr.Zero));
+            enc.PushFrame(pcm, 800);
+            enc.Close();
+            Marshal.FreeHGlobal(pcm);
+            Assert.Equal(4, pk.Count);
         }
 
         /// <summary>Writes 10 frames of 16x8 (0..360 ms) and 400 ms of audio through a Muxer.</summary>
@@ -394,6 +424,9 @@ namespace Tests
             Assert.Equal(count, pe.FrameCount);
             lock (pe.Frames) Assert.Equal((160, VelreVio.VelreVio.ScreenHeight), (pe.Frames[0].w, pe.Frames[0].h));
             pe.Player.Dispose();
+            OpenThenCollect(() => rec.Open(new JObject { ["width"] = 32 }, Path.Combine(dir, "again.mls"), new MediaEncodeOutputDelegate(pk.Output), IntPtr.Zero));
+            Assert.True(WaitFor(() => pk.Count >= count + 3));
+            rec.Close();
             Assert.False(rec.Open(new JObject(), Path.Combine(dir, "no", "dir", "x.mls"), pk.Output, IntPtr.Zero));
             Directory.Delete(dir, true);
         }

@@ -15,6 +15,11 @@ namespace RendaBex
         /// </summary>
         private IntPtr _Context = IntPtr.Zero;
 
+        /// <summary>
+        /// 输出回调(原生库回调期间保留引用)
+        /// </summary>
+        private MediaEncodeOutputDelegate _fnOutput;
+
         [DllImport(DaldeTix.dllName, EntryPoint = "ML_AudioEncoder_Create", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr ML_AudioEncoder_Create(string cfg, MediaEncodeOutputDelegate fnOutput, IntPtr userdata);
 
@@ -70,6 +75,7 @@ namespace RendaBex
         public bool Open(JObject cfg, MediaEncodeOutputDelegate fnOutput, IntPtr userdata)
         {
             Close();
+            _fnOutput = fnOutput;
             _Context = ML_AudioEncoder_Create(cfg.ToString(), fnOutput, userdata);
             return (_Context != IntPtr.Zero);
         }

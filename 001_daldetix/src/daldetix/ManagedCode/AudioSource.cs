@@ -14,6 +14,11 @@ namespace RendaBex
         /// </summary>
         private IntPtr _ctx = IntPtr.Zero;
 
+        /// <summary>
+        /// 音频数据回调(原生库回调期间保留引用)
+        /// </summary>
+        private AudioOutputDelegate _fnOutput;
+
         [DllImport(DaldeTix.dllName, EntryPoint = "ML_AudioSource_Create", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr ML_AudioSource_Create(string cfg, AudioOutputDelegate fnOutput, IntPtr userdata);
 
@@ -40,6 +45,8 @@ namespace RendaBex
             jo["channels"] = 2; // 双声道
             jo["sampleRate"] = 44100; // 采样率
             jo["device"] = ar.ToJson();
+            Close();
+            _fnOutput = fnOutput;
             _ctx = ML_AudioSource_Create(jo.ToString(), fnOutput, userdata);
             return _ctx != IntPtr.Zero;
         }

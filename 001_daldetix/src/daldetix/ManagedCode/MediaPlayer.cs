@@ -15,6 +15,16 @@ namespace RendaBex
         private IntPtr _playerContext = IntPtr.Zero;
 
         /// <summary>
+        /// IO读取回调(原生库回调期间保留引用)
+        /// </summary>
+        private ReadDelegate _fnRead;
+
+        /// <summary>
+        /// IO定位回调(原生库回调期间保留引用)
+        /// </summary>
+        private SeekDelegate _fnSeek;
+
+        /// <summary>
         /// 视频回调
         /// </summary>
         public VideoDisplayDelegate VideoDisplayHandler;
@@ -128,6 +138,8 @@ namespace RendaBex
         /// <param name="fnSeek">定位回调</param>
         public bool Open(ReadDelegate fnRead, SeekDelegate fnSeek, IntPtr userdata)
         {
+            _fnRead = fnRead;
+            _fnSeek = fnSeek;
             return ML_Player_OpenIO(_playerContext, fnRead, fnSeek, userdata) != 0;
         }
 

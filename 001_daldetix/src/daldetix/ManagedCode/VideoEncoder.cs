@@ -14,6 +14,11 @@ namespace RendaBex
         /// </summary>
         private IntPtr _Context = IntPtr.Zero;
 
+        /// <summary>
+        /// 输出回调(原生库回调期间保留引用)
+        /// </summary>
+        private MediaEncodeOutputDelegate _fnOutput;
+
         [DllImport(DaldeTix.dllName, EntryPoint = "ML_VideoEncoder_Create", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr ML_VideoEncoder_Create(string cfg, MediaEncodeOutputDelegate fnOutput, IntPtr userdata);
 
@@ -47,6 +52,7 @@ namespace RendaBex
                 ML_VideoEncoder_Destroy(_Context);
                 _Context = IntPtr.Zero;
             }
+            _fnOutput = fnOutput;
             _Context = ML_VideoEncoder_Create(cfg.ToString(), fnOutput, userdata);
             return (_Context != IntPtr.Zero);
         }

@@ -15,6 +15,11 @@ namespace RendaBex
         /// </summary>
         private IntPtr _Context = IntPtr.Zero;
 
+        /// <summary>
+        /// 视频数据回调(原生库回调期间保留引用)
+        /// </summary>
+        private VideoDisplayDelegate _fnOutput;
+
         [DllImport(DaldeTix.dllName, EntryPoint = "ML_VideoSource_Create", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr ML_VideoSource_Create(string cfg, VideoDisplayDelegate fnVideoDisplay, IntPtr userdata);
 
@@ -119,6 +124,7 @@ namespace RendaBex
         public bool Open(JObject cfg, VideoDisplayDelegate fnOutput, IntPtr userdata)
         {
             Close();
+            _fnOutput = fnOutput;
             _Context = ML_VideoSource_Create(cfg.ToString(), fnOutput, userdata);
             return (_Context != IntPtr.Zero);
         }

@@ -15,6 +15,11 @@ namespace RendaBex
         /// </summary>
         private IntPtr _Context = IntPtr.Zero;
 
+        /// <summary>
+        /// 输出回调(原生库回调期间保留引用)
+        /// </summary>
+        private MediaEncodeOutputDelegate _fnOutput;
+
         [DllImport(DaldeTix.dllName, EntryPoint = "ML_ScreenRecorder_Create", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr ML_ScreenRecorder_Create(string cfg, string filePath, MediaEncodeOutputDelegate fnOutput, IntPtr userdata);
 
@@ -60,6 +65,7 @@ namespace RendaBex
         public bool Open(JObject cfg, string filePath, MediaEncodeOutputDelegate fnOutput, IntPtr userdata)
         {
             Close();
+            _fnOutput = fnOutput;
             _Context = ML_ScreenRecorder_Create(cfg.ToString(), filePath, fnOutput, userdata);
             return (_Context != IntPtr.Zero);
         }

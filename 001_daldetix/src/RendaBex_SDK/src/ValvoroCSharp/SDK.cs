@@ -4,21 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace RendaBex
 {
-    #region Audio
-
-    ///<summary>Audio Recorder</summary>
-    public enum AudioRecorderType : int
-    {
-        ///<summary>DirectSound</summary>
-        AR_DirectSound = 0,
-        ///<summary>DirectShow</summary>
-        AR_DirectShow = 1,
-        ///<summary>Loopback</summary>
-        AR_Loopback = 2,
-    };
-
-    #endregion Audio
-
     #region MediaPlayer
 
     ///<summary>Media event enum.</summary>
