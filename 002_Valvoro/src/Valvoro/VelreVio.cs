@@ -250,9 +250,11 @@ namespace VelreVio
 
                 // Set properties.
                 myBitmapImage.StreamSource = rep.GetResponseStream();
+                myBitmapImage.CacheOption = BitmapCacheOption.OnLoad;
 
                 // End initialization.
                 myBitmapImage.EndInit();
+                rep.Close();
 
                 return myBitmapImage;
             }
@@ -344,7 +346,7 @@ namespace VelreVio
             try
             {
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(regPath);
-                if (rk.GetValueKind(strKey) == RegistryValueKind.String)
+                if (rk.GetValue(strKey) != null && rk.GetValueKind(strKey) == RegistryValueKind.String)
                 {
                     strRes = rk.GetValue(strKey) as string;
                 }
@@ -370,7 +372,7 @@ namespace VelreVio
             try
             {
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(regPath);
-                if (rk.GetValueKind(strKey) == RegistryValueKind.DWord)
+                if (rk.GetValue(strKey) != null && rk.GetValueKind(strKey) == RegistryValueKind.DWord)
                 {
                     nRes = (uint)(int)rk.GetValue(strKey);
                 }
@@ -384,7 +386,7 @@ namespace VelreVio
             try
             {
                 RegistryKey rk = Registry.CurrentUser.CreateSubKey(regPath);
-                rk.SetValue(strKey, nValue, RegistryValueKind.DWord);
+                rk.SetValue(strKey, unchecked((int)nValue), RegistryValueKind.DWord);
                 rk.Close();
                 return true;
             }
@@ -444,12 +446,15 @@ namespace VelreVio
                 Bitmap recImage = new Bitmap(width, height);
                 Graphics gc = Graphics.FromImage(recImage);     //截图图片的来源
                 gc.CopyFromScreen(new System.Drawing.Point(left, top), new System.Drawing.Point(0, 0), new System.Drawing.Size(width, height));
+                gc.Dispose();
                 Bitmap scaleImage = recImage;
                 if (scaleWidth > 0)
                 {
                     scaleImage = new Bitmap(scaleWidth, scaleWidth * height / width);
                     Graphics gc2 = gc = Graphics.FromImage(scaleImage);
                     gc2.DrawImage(recImage, new Rectangle(0, 0, scaleImage.Width, scaleImage.Height), new Rectangle(0, 0, width, height), GraphicsUnit.Pixel);
+                    gc2.Dispose();
+                    recImage.Dispose();
                 }
                 return scaleImage;
             }
@@ -467,6 +472,7 @@ namespace VelreVio
                 using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
                 {
                     scaleImage.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                    stream.Seek(0, SeekOrigin.Begin);
 
                     // Begin initialization.
                     bimg.BeginInit();
@@ -481,6 +487,10 @@ namespace VelreVio
                 return bimg;
             }
             catch { }
+            finally
+            {
+                scaleImage.Dispose();
+            }
             return null;
         }
 
@@ -507,6 +517,10 @@ namespace VelreVio
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                scaleImage.Dispose();
             }
         }
         #endregion
@@ -667,6 +681,8 @@ namespace VelreVio
             return false;
         }
 
+        static private Random m_Random = new Random();
+
         /// <summary>
         /// 产生一个0到m-1的随机排序
         /// </summary>
@@ -677,10 +693,9 @@ namespace VelreVio
             int[] res = new int[m];
             int i, j;
             for (i = 0; i < m; i++) res[i] = i;
-            Random m_Random = new Random(DateTime.Now.Millisecond);
             for (i = 0; i < m; i++)
             {
-                j = m_Random.Next() % m;
+                j = m_Random.Next(i, m);
                 int t = res[i];
                 res[i] = res[j];
                 res[j] = t;
@@ -737,9 +752,10 @@ namespace VelreVio
         }
         static public bool SaveImage(System.Windows.Media.Imaging.BitmapFrame bf, string filePath)
         {
+            System.IO.FileStream fileStream = null;
             try
             {
-                System.IO.FileStream fileStream = new System.IO.FileStream(filePath, System.IO.FileMode.Create);
+                fileStream = new System.IO.FileStream(filePath, System.IO.FileMode.Create);
                 BitmapEncoder encoder = null;
                 string ext = filePath.Substring(filePath.LastIndexOf('.')).ToLower();
                 if (ext == ".png")
@@ -756,6 +772,10 @@ namespace VelreVio
             catch (System.Exception)
             {
                 return false;
+            }
+            finally
+            {
+                fileStream?.Close();
             }
 
         }
