@@ -335,7 +335,7 @@ namespace GraphicsCANVAS
                     gc.Dispatcher.Invoke(() =>
                     {
                         gc.OnLaserTimerTick();
-                    });
+                    }, DispatcherPriority.Normal, CancellationToken.None, TimeSpan.FromMilliseconds(100));
                 }
             }
         }
@@ -1341,6 +1341,8 @@ namespace GraphicsCANVAS
             if (Page != null)
             {
                 BitmapFrame bf = Snapshot;
+                if (bf == null)
+                    return Page.Thumbnail;
 
                 string path = snapCachePath + "\\" + Page.Id + ".png";
                 string tPath = snapCachePath + "\\" + Page.Id + "_thumbnail.jpg";
@@ -1553,7 +1555,7 @@ namespace GraphicsCANVAS
                 playtimer.Tick += Playtimer_Tick;
                 playtimer.Tag = ipc;
                 playtimer.Start();
-             } catch {}
+             } catch { OnPlayFinished(); }
         }
 
         private DispatcherTimer playtimer;

@@ -208,6 +208,7 @@ namespace GraphicsCANVAS
                 return false;
 
             _inkCanv.Redo();
+            PlayCompleted = true;
 
             return true;
         }
@@ -221,6 +222,7 @@ namespace GraphicsCANVAS
                 return false;
 
             _inkCanv.Undo();
+            PlayCompleted = true;
 
             return true;
         }
@@ -234,6 +236,7 @@ namespace GraphicsCANVAS
                 return false;
 
             _inkCanv.ClearStrokes();
+            PlayCompleted = true;
 
             return true;
         }
@@ -324,14 +327,14 @@ namespace GraphicsCANVAS
         public bool Play(long timestamp, long delta)
         {
             var off = timestamp + Pts;
-            try
+            foreach (var playable in _playables)
             {
-                foreach (var playable in _playables)
+                try
                 {
                     playable.Play(off, delta);
                 }
+                catch { }
             }
-            catch { }
 
             return off > Duration;
         }

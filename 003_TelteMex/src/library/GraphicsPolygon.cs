@@ -184,8 +184,12 @@ namespace GraphicsCANVAS
             var a = Point.Subtract(pt2, pt1);
             var b = Point.Subtract(pt, pt1);
             var c = Point.Subtract(pt, pt2);
+            if (Vector.Multiply(a, b) <= 0)
+                return b.Length;
+            if (Vector.Multiply(a, c) >= 0)
+                return c.Length;
             var s = (a.Length + b.Length + c.Length) / 2;
-            return Math.Sqrt(s * (s - a.Length) * (s - b.Length) * (s - c.Length)) * 2 / a.Length;
+            return Math.Sqrt(Math.Max(0, s * (s - a.Length) * (s - b.Length) * (s - c.Length))) * 2 / a.Length;
         }
         public bool HitTest(Point pt)
         {
@@ -303,6 +307,6 @@ namespace GraphicsCANVAS
             }
         }
         private bool _isDone = false;
-        private Geometry _polygonGeometry;
+        private Geometry _polygonGeometry = Geometry.Empty;
     }
 }

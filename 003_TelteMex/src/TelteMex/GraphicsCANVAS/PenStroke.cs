@@ -207,9 +207,10 @@ namespace GraphicsCANVAS
                 return;
             }
 
-            if (br == null)
+            if (br == null || br.Color != drawingAttributes.Color)
             {
                 br = new SolidColorBrush(drawingAttributes.Color);
+                pen = null;
             }
 
             if (pen == null)
