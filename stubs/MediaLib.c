@@ -1,4 +1,4 @@
-/* Stand-in for MediaLib.dll, the native media engine of 001_daldetix. It has no codec: a "video
+/* Stand-in for MediaLib.dll, the native media engine of RendaBex. It has no codec: a "video
    packet" is an H.264-style unit (start code, NAL header 0x65 for a key frame or 0x41, width and
    height as 16-bit little-endian, then the BGRA pixels) and an "audio packet" is the 16-bit PCM as
    it came. The muxer file is the line "MLSTUB 1", one line of JSON with the streams, then records
