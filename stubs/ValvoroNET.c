@@ -1,4 +1,4 @@
-/* Stand-in for ValvoroNET.dll, the devices' network library of 004_SharpNET. Servers, devices and
+/* Stand-in for ValvoroNET.dll, the devices' network library of SharpNET. Servers, devices and
    UDP sockets live in one table of this process and reach each other by direct calls: no sockets,
    except the simple TCP server, which is a real TCP listener. A device "connects" when a server of
    this process holds the port and the address is one of this machine's. Shared files are copied

@@ -1,4 +1,4 @@
-/* Stand-in for VirtualAP.dll, the Wi-Fi hotspot of 004_SharpNET. There is no radio: it keeps the
+/* Stand-in for VirtualAP.dll, the Wi-Fi hotspot of SharpNET. There is no radio: it keeps the
    hotspot's state (on or off, SSID and key) in this process, as the real library reports it. */
 #include "common.h"
 #include <time.h>
