@@ -56,7 +56,7 @@ namespace RendaBex
             JObject jo = new JObject();
             jo["type"] = (int)this.DevType;
             jo["name"] = this.Name;
-            if ((int)this.DevType == 0)
+            if (this.DevType == AudioRecorderType.AudioInputDevice)
             {
                 jo["devId"] = this.ID.ToString();
             }

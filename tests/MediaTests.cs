@@ -10,8 +10,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 1-9 through the MediaLib stand-in; one class, so that the device lists in the
-    /// environment stay as each test sets them.</summary>
+    /// <summary>The media wrappers through the MediaLib stand-in; one class, so that the device
+    /// lists in the environment stay as each test sets them.</summary>
     public class MediaTests
     {
         const string MicId = "4c6e3f0a-1b2d-4e5f-8a9b-0c1d2e3f4a5b";
