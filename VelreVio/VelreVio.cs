@@ -451,7 +451,7 @@ namespace VelreVio
                 if (scaleWidth > 0)
                 {
                     scaleImage = new Bitmap(scaleWidth, scaleWidth * height / width);
-                    Graphics gc2 = gc = Graphics.FromImage(scaleImage);
+                    Graphics gc2 = Graphics.FromImage(scaleImage);
                     gc2.DrawImage(recImage, new Rectangle(0, 0, scaleImage.Width, scaleImage.Height), new Rectangle(0, 0, width, height), GraphicsUnit.Pixel);
                     gc2.Dispose();
                     recImage.Dispose();
