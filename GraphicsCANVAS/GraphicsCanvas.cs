@@ -304,9 +304,9 @@ namespace GraphicsCANVAS
             _EraserDetectorTimer?.Stop();
             _EraserDetectorTimer = null;
 
-            if (_keepRunnig)
+            if (_keepRunning)
             {
-                _keepRunnig = false;
+                _keepRunning = false;
                 if (_LaserThread != null)
                 {
                     _LaserThread.Join();
@@ -323,11 +323,11 @@ namespace GraphicsCANVAS
             }
         }
 
-        private bool _keepRunnig = true;
+        private bool _keepRunning = true;
         private void LaserProc(object o)
         {
             GraphicsCanvas gc = o as GraphicsCanvas;
-            while(gc._keepRunnig)
+            while(gc._keepRunning)
             {
                 Thread.Sleep(25);
                 if (gc._laserTimer)
@@ -539,7 +539,6 @@ namespace GraphicsCANVAS
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             e.MouseDevice.Capture(null);
-            Point pos = e.GetPosition(this);
             switch (Mode)
             {
                 case GraphicsCanvasMode.Mode_Cursor:
@@ -605,7 +604,6 @@ namespace GraphicsCANVAS
                     {
                         Rect shapeRc = new Rect(_DownPoint, _MovePoint);
 
-                        Vector offs = new Vector(-shapeRc.Left, -shapeRc.Top);
                         if (ShapeElement is GraphicsPolygon)
                         {
                             GraphicsPolygon polygon = ShapeElement as GraphicsPolygon;
@@ -615,7 +613,7 @@ namespace GraphicsCANVAS
                             {
                                 case "line":
                                     shapeRc.Inflate(8, 8);
-                                    offs = new Vector(-shapeRc.Left, -shapeRc.Top);
+                                    Vector offs = new Vector(-shapeRc.Left, -shapeRc.Top);
                                     pc.Add(_DownPoint + offs);
                                     pc.Add(_MovePoint + offs);
                                     break;

@@ -96,9 +96,6 @@ namespace GraphicsCANVAS
         }
         public bool HitTest(Rect rc)
         {
-            Point ptSelf = this.TranslatePoint(new Point(0, 0), this.Parent as UIElement);
-            var rcEl = new Rect(rc.Left - ptSelf.X, rc.Top - ptSelf.Y, rc.Width, rc.Height);
-
             var ptRelativeEl = new Point[4];
             ptRelativeEl[0] = (this.Parent as UIElement).TranslatePoint(rc.TopLeft, this);
             ptRelativeEl[1] = (this.Parent as UIElement).TranslatePoint(rc.TopRight, this);
@@ -129,11 +126,9 @@ namespace GraphicsCANVAS
         }
         private Pen GetPen(double strokeThickness)
         {
-            double num = 0.0;
-            num = Math.Abs(strokeThickness);
             return new Pen
             {
-                Thickness = num,
+                Thickness = Math.Abs(strokeThickness),
                 Brush = Stroke,
                 StartLineCap = StrokeStartLineCap,
                 EndLineCap = StrokeEndLineCap,

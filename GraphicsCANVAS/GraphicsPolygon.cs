@@ -147,7 +147,6 @@ namespace GraphicsCANVAS
             if (IsSimilar() && !_isDone && Points.Count >= 4)
             {
                 var radius = (this.Width < this.Height) ? this.Width : this.Height;
-                var offset = StrokeThickness / 2;
                 var rc = new Rect(0, 0, radius, radius);
                 var scale = new Matrix();
                 scale.Scale(radius / Width, radius / Height);
@@ -220,9 +219,6 @@ namespace GraphicsCANVAS
         }
         public bool HitTest(Rect rc)
         {
-            Point ptSelf = this.TranslatePoint(new Point(0, 0), this.Parent as UIElement);
-            var rcEl = new Rect(rc.Left - ptSelf.X, rc.Top - ptSelf.Y, rc.Width, rc.Height);
-
             var ptRelativeEl = new Point[4];
             ptRelativeEl[0] = (this.Parent as UIElement).TranslatePoint(rc.TopLeft, this);
             ptRelativeEl[1] = (this.Parent as UIElement).TranslatePoint(rc.TopRight, this);
@@ -253,11 +249,9 @@ namespace GraphicsCANVAS
         }
         private Pen GetPen()
         {
-            double num = 0.0;
-            num = Math.Abs(StrokeThickness);
             return new Pen
             {
-                Thickness = num,
+                Thickness = Math.Abs(StrokeThickness),
                 Brush = Stroke,
                 StartLineCap = StrokeStartLineCap,
                 EndLineCap = StrokeEndLineCap,

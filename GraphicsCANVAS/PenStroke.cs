@@ -79,8 +79,8 @@ namespace GraphicsCANVAS
                 AddPointToLine(line0, pt);
             }
 
-            int N = line0.Count;
-            for (int i = 0; i < N-1; i++)
+            int count = line0.Count;
+            for (int i = 0; i < count-1; i++)
             {
                 //计算出中线上每点左/右n边平行线上的点
                 Point pt = line0[i];
@@ -93,11 +93,11 @@ namespace GraphicsCANVAS
                 Vector vt = v0 * r1;
                 Vector vb = v0 * r2;
 
-                if (N > PenStroke.N)
+                if (count > N)
                 {
                     double pr0 = pr;
-                    if (i >= N - PenStroke.N)
-                        pr0 = pr * (N - i - 1) / (double)PenStroke.N;
+                    if (i >= count - N)
+                        pr0 = pr * (count - i - 1) / N;
 
                     Point pt1 = pt + pr0 * vt;
                     Point pt2 = pt + pr0 * vb;
@@ -106,7 +106,7 @@ namespace GraphicsCANVAS
                 }
                 else
                 {
-                    double pr0 = pr * (N - i - 1) / N;
+                    double pr0 = pr * (count - i - 1) / count;
 
                     Point pt1 = pt + pr0 * vt;
                     Point pt2 = pt + pr0 * vb;

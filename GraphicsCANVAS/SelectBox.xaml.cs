@@ -24,7 +24,7 @@ namespace GraphicsCANVAS
         public const double handleH = 8.0f;
         public const double toolbarH = 40.0f;
 
-        bool isDraging;
+        bool isDragging;
         bool isScaling;
         bool isRotating;
         public GraphicsCanvas GCanv { private get; set; }
@@ -168,7 +168,7 @@ namespace GraphicsCANVAS
 
         void ResetFlags()
         {
-            isDraging = false;
+            isDragging = false;
             isScaling = false;
             isRotating = false;
             Opacity = 1.0f;
@@ -184,7 +184,7 @@ namespace GraphicsCANVAS
             Show(true);
             selectedItems.Clear();
             selectedItems = (ArrayList)a.Clone();
-            isDraging = isScaling = false;
+            isDragging = isScaling = false;
         }
 
 
@@ -194,7 +194,7 @@ namespace GraphicsCANVAS
         private void contentBox_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             ResetFlags();
-            isDraging = true;
+            isDragging = true;
             downState.pt = e.GetPosition(null);
             downState.boundRc = GetBoundRect();
             moveState = downState;
@@ -217,7 +217,7 @@ namespace GraphicsCANVAS
 
         private void contentBox_MouseMove(object sender, MouseEventArgs e)
         {
-            if (isDraging)
+            if (isDragging)
             {
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
