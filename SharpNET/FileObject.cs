@@ -45,18 +45,18 @@ namespace SharpNET
             JArray children = VelreVio.VelreVio.GetJsonValue<JArray>(jo, "children", null);
             if (children != null)
             {
-                foreach(var _items in children)
+                foreach(var child in children)
                 {
-                    JObject _item = (JObject)_items;
-                    bool b = VelreVio.VelreVio.GetJsonValue(_item, "directory", false);
+                    JObject item = (JObject)child;
+                    bool b = VelreVio.VelreVio.GetJsonValue(item, "directory", false);
                     if (b)
                     {
-                        FileDirectory subdir = FromJson(_item);
+                        FileDirectory subdir = FromJson(item);
                         d.subDir.Add(subdir);
                     }
                     else
                     {
-                        FileObject f = new FileObject(_item);
+                        FileObject f = new FileObject(item);
                         d.subFile.Add(f);
                     }
                 }
