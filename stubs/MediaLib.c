@@ -138,7 +138,7 @@ static void muxer_write(Muxer *m, int type, int flags, long long ts, const void 
 
 /* Encoders: each packet goes to the muxer fed by the encoder (if any), then to the callback. */
 typedef struct {
-    int video, width, height, fps, gop, channels, sampleRate, paused, forceKey;
+    int video, width, height, fps, gop, channels, sampleRate, paused, forceKey, destroyed;
     long long frames, samples;
     MediaEncodeOutputDelegate fn;
     void *owner, *ud;
@@ -181,15 +181,19 @@ static void encode_frame(Encoder *e, int w, int h, int stride, const unsigned ch
     free(pkt);
 }
 
+/* An encoder that a muxer still writes from is freed when that muxer is destroyed. */
+static void encoder_destroy(Encoder *e) { if (e->mux) e->destroyed = 1; else free(e); }
+static void encoder_unmux(Encoder *e) { if (e->destroyed) free(e); else e->mux = NULL; }
+
 void *ML_VideoEncoder_Create(const wchar16 *cfg, MediaEncodeOutputDelegate fn, void *ud) { return encoder_new(1, cfg, fn, ud); }
 void ML_VideoEncoder_PushFrame(Encoder *e, int w, int h, int stride, const unsigned char *data, long long ts) { encode_frame(e, w, h, stride, data, ts); }
 void ML_VideoEncoder_GenerateKeyFrame(Encoder *e) { e->forceKey = 1; }
 void ML_VideoEncoder_SetPause(Encoder *e, int bPause) { e->paused = bPause; }
-void ML_VideoEncoder_Destroy(Encoder *e) { free(e); }
+void ML_VideoEncoder_Destroy(Encoder *e) { encoder_destroy(e); }
 
 void *ML_AudioEncoder_Create(const wchar16 *cfg, MediaEncodeOutputDelegate fn, void *ud) { return encoder_new(0, cfg, fn, ud); }
 void ML_AudioEncoder_SetPause(Encoder *e, int bPause) { e->paused = bPause; }
-void ML_AudioEncoder_Destroy(Encoder *e) { free(e); }
+void ML_AudioEncoder_Destroy(Encoder *e) { encoder_destroy(e); }
 
 void ML_AudioEncoder_PushFrame(Encoder *e, const void *ptr, int len)
 {
@@ -246,8 +250,8 @@ void ML_Muxer_PushPkt(MuxerCtx *ctx, int type, const void *data, int len, long l
 
 void ML_Muxer_Destroy(MuxerCtx *ctx)
 {
-    if (ctx->venc) ctx->venc->mux = NULL;
-    if (ctx->aenc) ctx->aenc->mux = NULL;
+    if (ctx->venc) encoder_unmux(ctx->venc);
+    if (ctx->aenc) encoder_unmux(ctx->aenc);
     muxer_close(ctx->m);
     free(ctx);
 }

@@ -250,9 +250,9 @@ namespace Tests
             IntPtr pcm = Marshal.AllocHGlobal(800);
             for (int i = 0; i < 8; i++) aenc.PushFrame(pcm, 800);
             Marshal.FreeHGlobal(pcm);
-            mux.Close();
             venc.Close();
             aenc.Close();
+            mux.Close();
             return file;
         }
 
