@@ -303,6 +303,7 @@ namespace Tests
             Assert.True(pe.Player.Open(file));
             pe.Player.Pause = true;
             pe.Player.Position = 320000;
+            Thread.Sleep(100); // a frame that the player took before the pause lands first
             lock (pe.Frames) pe.Frames.Clear();
             Thread.Sleep(200);
             Assert.Equal(0, pe.FrameCount);
